@@ -347,7 +347,7 @@ namespace SFWVicePressCommando
                 }
                 
             }
-            return BoneList.Count - 1;
+            return BoneList.Count;
         }
 
         private static SkinnedMeshRenderer[] GetBaseSkinRenderers(GameObject modelObject)
