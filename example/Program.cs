@@ -49,10 +49,11 @@ public static class Commando
         var model = Child(body, "mdlCommandoDualies");
         body.AddComponent<ModelLocator>().modelTransform = model.transform;
         var root = Child(Child(model, "CommandoArmature"), "ROOT");
-        var pelvis = Child(Child(root, "base"), "pelvis");
+        var baseBone = Child(root, "base");
+        var pelvis = Child(baseBone, "pelvis");
         Child(Child(pelvis, "thigh.l"), "foot.l");
         Child(Child(pelvis, "thigh.r"), "foot.r");
-        var chest = Child(Child(pelvis.transform.parent.gameObject, "stomach"), "chest");
+        var chest = Child(Child(baseBone, "stomach"), "chest");
         foreach (var bone in new[] { "head", "upper_arm.l", "upper_arm.r" }) Child(chest, bone);
         var bones = root.GetComponentsInChildren<Transform>(true);
         var material = new Material { name = "matCommando" };
