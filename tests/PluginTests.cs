@@ -96,13 +96,20 @@ public class PluginTests
         var renderers = model.GetComponentsInChildren<SkinnedMeshRenderer>(true);
         var original = renderers[0].bones;
         var defaultSkin = model.GetComponent<ModelSkinController>().skins[0];
+        var other = Model(Commando.Build());
         SFWVicePressCommandoPlugin.SkinDef1.Apply(model);
+        SFWVicePressCommandoPlugin.SkinDef1.Apply(other);
+        var otherBones = other.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones;
         defaultSkin.Apply(model);
 
         Assert.All(renderers, r => Assert.Equal(original, r.bones));
         Assert.DoesNotContain(model.GetComponentsInChildren<Transform>(true), t => t.name.EndsWith("Base"));
         Assert.Empty(model.GetComponentsInChildren<DynamicBone>(true));
         Assert.Empty(model.GetComponentsInChildren<DynamicBoneCollider>(true));
+        // A second model wearing the skin at the same time keeps its accessories.
+        Assert.Equal(otherBones, other.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].bones);
+        Assert.Equal(6, other.GetComponentsInChildren<DynamicBone>(true).Length);
+        Assert.Equal(6, other.GetComponentsInChildren<DynamicBoneCollider>(true).Length);
         // The model is forgotten, so the skin dresses it again.
         SFWVicePressCommandoPlugin.SkinDef1.Apply(model);
         Assert.Equal(6, model.GetComponentsInChildren<DynamicBone>(true).Length);

@@ -101,7 +101,7 @@ namespace SFWVicePressCommando
 
             foreach (Modification mod in ModificationList)
             {
-                ApplyModification(modelObject, characterModel, mod, modifications);
+                ApplyModification(modelObject, characterModel, mod.Copy(), modifications);
             }
         }
 
@@ -648,6 +648,12 @@ namespace SFWVicePressCommando
                 {
                     UnityEngine.Debug.Log($"Asset at {PrefabPath} was not loaded");
                 }
+            }
+
+            // each model gets its own copy, so that its instances, bones and colliders are its own
+            public Modification Copy()
+            {
+                return (Modification)MemberwiseClone();
             }
         }
 
