@@ -300,7 +300,7 @@ namespace SFWVicePressCommando
                 //if cant find, recursive call it's sibling
                 if (index == -1)
                 {
-                    FindBoneIndex(nextBone, BoneList);
+                    index = FindBoneIndex(nextBone, BoneList);
                 }
                 return index;
             }
