@@ -34,7 +34,7 @@ namespace SFWVicePressCommando
             get; private set;
         }
 
-        private static void SkinDefApply1(Action<SkinDef, GameObject> orig, SkinDef self, GameObject modelObject)
+        private static void SkinDefApply(Action<SkinDef, GameObject> orig, SkinDef self, GameObject modelObject)
         {
             orig(self, modelObject);
             RemoveInvalidModelObjects();
@@ -422,16 +422,16 @@ namespace SFWVicePressCommando
             Instance = this;
         }
 
-        private void BeforeAwake()
+        private void BeforeStart()
         {
             Instance = this;
-            new Hook(typeof(SkinDef).GetMethod(nameof(SkinDef.Apply)), (Action<Action<SkinDef, GameObject>, SkinDef, GameObject>)SkinDefApply1).Apply();
+            new Hook(typeof(SkinDef).GetMethod(nameof(SkinDef.Apply)), (Action<Action<SkinDef, GameObject>, SkinDef, GameObject>)SkinDefApply).Apply();
 
         }
 
         private void Start()
         {
-            BeforeAwake();
+            BeforeStart();
 
 
             Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SFWVicePressCommando.prinolorsfwvicepresscommando");
@@ -447,10 +447,10 @@ namespace SFWVicePressCommando
             HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), (Action<Action<Language>, Language>)LanguageLoadStrings);
 
             ReplaceShaders();
-            AfterAwake();
+            AfterStart();
         }
 
-        private void AfterAwake()
+        private void AfterStart()
         {
             Buckle = new Modification("buckleBase.prefab", "stomach", "CommandoBody", true, assetBundle);
             Buckle.dynamicBoneData = new DynamicBoneData("buckleBase", 0.3f, null, 0.1f, null, 0.1f, null, 0.8f, null, 0f, null, 0f, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f),
@@ -528,7 +528,7 @@ namespace SFWVicePressCommando
 
         private static void BodyCatalogInit()
         {
-            // Replace incompletele awake with nothing
+            // Replace incomplete awake with nothing
             var awake = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
             HookEndpointManager.Add(awake, (Action<Action<SkinDef>, SkinDef>)Nothing);
 
@@ -544,12 +544,12 @@ namespace SFWVicePressCommando
 
         private static void AddCommandoBodySFWVicePressSkin()
         {
-            string pvpCommandoName = "CommandoBody";
+            string bodyName = "CommandoBody";
             string skinName = "SFWVicePress";
 
             try
             {
-                GameObject commandoPrefab = BodyCatalog.FindBodyPrefab(pvpCommandoName);
+                GameObject commandoPrefab = BodyCatalog.FindBodyPrefab(bodyName);
                 ModelLocator commandoModelLocator = commandoPrefab.GetComponent<ModelLocator>();
                 GameObject commandoModel = commandoModelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = commandoModel.GetComponent<ModelSkinController>();
@@ -617,7 +617,7 @@ namespace SFWVicePressCommando
             }
             catch (Exception e)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{pvpCommandoName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogError(e);
             }
         }
@@ -716,14 +716,14 @@ namespace SFWVicePressCommando
             public float m_Radius;
             public float m_Height;
 
-            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float heaight)
+            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float height)
             {
                 m_parent_name = parent_name;
                 m_Direction = direction;
                 m_Center = Center;
                 m_Bound = bound;
                 m_Radius = radius;
-                m_Height = heaight;
+                m_Height = height;
             }
         }
     }
