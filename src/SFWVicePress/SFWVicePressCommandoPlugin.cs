@@ -18,7 +18,7 @@ namespace SFWVicePressCommando
     [BepInPlugin("com.PrinoLor.SFWVicePressCommando", "SFWVicePressCommando", "1.0.0")]
     public class SFWVicePressCommandoPlugin : BaseUnityPlugin
     {
-        private static System.Collections.Generic.List<Modification> ModificationList = new System.Collections.Generic.List<Modification>();
+        private static List<Modification> ModificationList = new List<Modification>();
         private Modification Buckle;
         private Modification Buldge;
         private Modification Butt;
@@ -120,7 +120,7 @@ namespace SFWVicePressCommando
             if (modification.affectsbasemodel)
             {
                 inst = GameObject.Instantiate(modification.prefab, attachTo, false);
-                inst.name = RuneFoxMods.Utils.RemoveCloneNaming(inst.name);
+                inst.name = Utils.RemoveCloneNaming(inst.name);
 
                 // .instance = object
                 modification.instance = inst;
@@ -148,7 +148,7 @@ namespace SFWVicePressCommando
             {
                 // Create Instance 
                 inst = GameObject.Instantiate(modification.prefab, modelObject.transform, false);
-                inst.name = RuneFoxMods.Utils.RemoveCloneNaming(inst.name);
+                inst.name = Utils.RemoveCloneNaming(inst.name);
                 modification.instance = inst;
                 var armature = GetArmature(inst);
                 armature.transform.SetParent(attachTo, false);
@@ -205,7 +205,7 @@ namespace SFWVicePressCommando
             {
                 var ex_t = Utils.FindChildInTree(root, exclusion);
                 if (ex_t != null) DB.m_Exclusions.Add(ex_t);
-                else UnityEngine.Debug.Log("Tried to exclude a transform that could not be found");
+                else Debug.Log("Tried to exclude a transform that could not be found");
             }
             DB.m_FreezeAxis = modification.dynamicBoneData.m_FreezeAxis;
 
@@ -415,7 +415,7 @@ namespace SFWVicePressCommando
 
         internal static BepInEx.Logging.ManualLogSource InstanceLogger => Instance?.Logger;
 
-        private static readonly System.Collections.Generic.List<UnityEngine.Material> materialsWithRoRShader = new System.Collections.Generic.List<Material>();
+        private static readonly List<Material> materialsWithRoRShader = new List<Material>();
 
         private void Awake()
         {
@@ -441,7 +441,7 @@ namespace SFWVicePressCommando
                 assetBundle = AssetBundle.LoadFromStream(manifestResourceStream);
             }
 
-            RoR2.BodyCatalog.availability.CallWhenAvailable((Action)BodyCatalogInit);
+            BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
 
             // On Language Load Strings
             HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), (Action<Action<Language>, Language>)LanguageLoadStrings);
@@ -646,7 +646,7 @@ namespace SFWVicePressCommando
                 prefab = assetBundle.LoadAsset<GameObject>(prefabpath);
                 if (prefab == null)
                 {
-                    UnityEngine.Debug.Log($"Asset at {PrefabPath} was not loaded");
+                    Debug.Log($"Asset at {PrefabPath} was not loaded");
                 }
             }
 
