@@ -86,10 +86,8 @@ namespace SFWVicePressCommando
             {
                 clearModification(modifications.OtherModifications[0], modelObject, modifications);
             }
-            
-            {
-                ModifiedObjects.Remove(modelObject);
-            }
+
+            ModifiedObjects.Remove(modelObject);
         }
 
 
@@ -107,7 +105,6 @@ namespace SFWVicePressCommando
 
         private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
         {
-            string body = modification.bodyname;
             string parent = modification.parentname;
             Transform attachTo =Utils.FindChildInTree(modelObject.transform, parent);
 
@@ -262,13 +259,9 @@ namespace SFWVicePressCommando
             }
 
 
-            var DBs = modification.inst_dynamicBone;
-            var armatures = modification.inst_armature;
-            var instances = modification.instance;
-
-            Destroy(DBs);
-            Destroy(armatures);
-            Destroy(instances);
+            Destroy(modification.inst_dynamicBone);
+            Destroy(modification.inst_armature);
+            Destroy(modification.instance);
 
             var success = modifications.OtherModifications.Remove(modification);
             if (!success) InstanceLogger.LogError("Skin Modification was not removed");
@@ -385,8 +378,7 @@ namespace SFWVicePressCommando
 
         private static Transform GetArmature(GameObject obj)
         {
-            var armature = GetArmatureHelper(obj);
-            return armature;
+            return GetArmatureHelper(obj);
         }
 
         private static Transform GetArmatureHelper(GameObject obj)
@@ -434,9 +426,7 @@ namespace SFWVicePressCommando
             BeforeStart();
 
 
-            Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SFWVicePressCommando.prinolorsfwvicepresscommando");
-            
-            using (manifestResourceStream)
+            using (Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SFWVicePressCommando.prinolorsfwvicepresscommando"))
             {
                 assetBundle = AssetBundle.LoadFromStream(manifestResourceStream);
             }
@@ -505,9 +495,7 @@ namespace SFWVicePressCommando
 
         private static Material LoadMaterialWithReplacedShader(string materialPath, string shaderName)
         {
-            Material material;
-
-            material = assetBundle.LoadAsset<Material>(materialPath);
+            Material material = assetBundle.LoadAsset<Material>(materialPath);
 
             material.shader = Shader.Find(shaderName);
 
